@@ -11,7 +11,6 @@ using System.Windows.Interop;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
-using TaskScheduler = Microsoft.Win32.TaskScheduler.TaskScheduler;
 using Rectangle = System.Drawing.Rectangle;
 using Screen = System.Windows.Forms.Screen;
 using Size = System.Drawing.Size;
