@@ -1,14 +1,17 @@
 using AiStereoKitWrapper;
 
+using DepthTransformer.Views;
 using DepthTransformer.WindowHelper;
 
 using Fleck;
 
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 using Microsoft.Win32;
 
 using Newtonsoft.Json.Linq;
+
+using RestSharp;
 
 using System;
 using System.Collections.Generic;
@@ -182,6 +185,7 @@ namespace DepthTransformer
 
             WindowInteropHelper wih = new WindowInteropHelper(this);
             mainHwnd = wih.Handle;
+            RegisterAppBar(false);
 
             uint result = User32.SetWindowDisplayAffinity(mainHwnd, (uint)DisplayAffinity.WDA_EXCLUDEFROMCAPTURE);
             WindowHelper.NLogService.WriteLog($"设置主窗口反截屏 返回值: {result}");
@@ -266,6 +270,7 @@ namespace DepthTransformer
             {
                 User32.UnhookWinEvent(m_hhook);
             }
+            RegisterAppBar(true);
             var result = _ScreenStateNotify;
             WindowHelper.PowerSetting.UnregisterPowerSettingNotification(_ScreenStateNotify);
             UnRegisterHotKey();
