@@ -156,14 +156,19 @@ namespace DepthTransformer
 
                     this.Dispatcher.BeginInvoke(() => loading.Show());
 
-                    WindowHelper.NLogService.WriteLog("create and load ai model！");
-                    var loadResult = AiStereoKitWrapper.YLStereoRenderCSharp.LoadStereoEngineCSharp(null, "auto");
+                    try
+                    {
+                        WindowHelper.NLogService.WriteLog("create and load ai model！");
+                        var loadResult = AiStereoKitWrapper.YLStereoRenderCSharp.LoadStereoEngineCSharp(null, "auto");
 
-                    WindowHelper.NLogService.WriteLog("begin to launch！");
-                    isAiStereoEngineEnable = true;
-
-                    // 确保在 UI 线程关闭加载窗口
-                    this.Dispatcher.BeginInvoke(() => loading.Close());
+                        WindowHelper.NLogService.WriteLog("begin to launch！");
+                        isAiStereoEngineEnable = loadResult == 0;
+                    }
+                    finally
+                    {
+                        // 确保在 UI 线程关闭加载窗口
+                        this.Dispatcher.BeginInvoke(() => loading.Close());
+                    }
                 });
             }
             else
@@ -175,7 +180,7 @@ namespace DepthTransformer
                     var loadResult = AiStereoKitWrapper.YLStereoRenderCSharp.LoadStereoEngineCSharp(null, "auto");
 
                     WindowHelper.NLogService.WriteLog("begin to launch！");
-                    isAiStereoEngineEnable = true;
+                    isAiStereoEngineEnable = loadResult == 0;
                 });
             }
         }
@@ -254,13 +259,13 @@ namespace DepthTransformer
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             e.Cancel = true;
-            // 清理资源（取消事件绑定、停止计时器等）
-            HwndSource source = (HwndSource)HwndSource.FromVisual(this);
-            source?.RemoveHook(MainHwndHook);
             WindowHelper.NLogService.WriteLog("Window_Closing!");
         }
         private void Window_Closed(object sender, EventArgs e)
         {
+            // 清理资源（取消事件绑定、停止计时器等）
+            HwndSource source = (HwndSource)HwndSource.FromVisual(this);
+            source?.RemoveHook(MainHwndHook);
             // 释放其他资源
             _sample?.Dispose();
             _rootVisual?.Dispose();
@@ -654,6 +659,8 @@ namespace DepthTransformer
                 {
                     GlobalStatusManager.Instance._iInterWaveStatus = InterWaveStatus.InterWaveStatus_Idle;
                 }
+                GlobalStatusManager.Instance._bInterWaveRet = false;
+                server?.broadcast_GlobalOpen_status(0);
                 WindowHelper.NLogService.WriteLog("StartInterwave failed: " + ex.Message);
             }
         }
@@ -720,6 +727,7 @@ namespace DepthTransformer
             {
 
                 WindowHelper.NLogService.WriteLog("BeginCapture失败: " + e.Message + "\n");
+                throw;
             }
         }
 
@@ -1545,7 +1553,7 @@ namespace DepthTransformer
                     winName_s = null;
                     if (className == "Chrome_RenderWidgetHostHWND" ||
                         className == "TWINCONTROL" ||
-                        className == "SysShaow")
+                        className == "SysShadow")
                     {
                         continue;
                     }
@@ -1784,9 +1792,9 @@ namespace DepthTransformer
             User32.GetClassName(hwnd, sb, sb.Capacity);
             var className = sb.ToString();
             sb = null;
-            if (target_window_title_s == "SysShaow" ||
-                target_window_title_s == "TWINCONTROL" ||
-                target_window_title_s == "Chrome_RenderWidgetHostHWND")
+            if (className == "SysShadow" ||
+                className == "TWINCONTROL" ||
+                className == "Chrome_RenderWidgetHostHWND")
             {
                 return;
             }
@@ -1892,7 +1900,7 @@ namespace DepthTransformer
                 await Task.Run(() =>
                 {
                     // 将操作发送到UI线程并等待完成
-                    Dispatcher.Invoke(action);
+                    Dispatcher.Invoke(action, System.Windows.Threading.DispatcherPriority.Send, cts.Token, timeout);
                 }, cts.Token).ConfigureAwait(false); // 避免上下文切换
             }
             catch (OperationCanceledException)

@@ -94,7 +94,7 @@ namespace DepthTransformer
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         var closeAnimation = (Storyboard)this.Resources["CloseAnimation"];
-                        closeAnimation.Begin(Container);
+                        closeAnimation.Begin(Container, true);
                     }));
                 }
             });

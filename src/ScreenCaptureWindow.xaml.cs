@@ -486,7 +486,14 @@ namespace DepthTransformer
                     if (this.IsLoaded)
                     {
                         _sample?.ResetDevice();
-                        StartCapture();
+                        if (_fullscreenHwnd != IntPtr.Zero)
+                        {
+                            StartCapture(_fullscreenHwnd);
+                        }
+                        else
+                        {
+                            StartCapture();
+                        }
                     }
                 }
             });
@@ -583,7 +590,7 @@ namespace DepthTransformer
             try
             {
                 // Read registry key
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
                 if (key != null)
                 {
                     // Get CurrentBuild value

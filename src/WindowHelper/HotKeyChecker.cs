@@ -27,7 +27,7 @@ namespace DepthTransformer.WindowHelper
                 uint mods = ConvertModifiers(modifiers);
                 // Pass only the key code here. Modifier flags combined into a Keys value sit in
                 // high bits and would not form a valid virtual-key code.
-                uint virtualKey = (uint)key;
+                uint virtualKey = (uint)(key & Keys.KeyCode);
 
                 // 尝试注册热键
                 bool isAvailable = User32.RegisterHotKey(hWnd, id, mods, virtualKey);

@@ -54,7 +54,7 @@ namespace DepthTransformer.WindowHelper
         /// <summary>
         /// 读取int数
         /// </summary>
-        public float ReadInt(string section, string key, int defaultValue)
+        public int ReadInt(string section, string key, int defaultValue)
         {
             StringBuilder temp = new StringBuilder(255);
             GetPrivateProfileString(section, key, "", temp, 255, path);

@@ -54,8 +54,7 @@ namespace MelriRio.WindowHelper
         }
         public override bool Equals(object obj) => Equals(obj as MonitorFullInfo);
         /// <summary>
-        /// Also hashes EdidData by reference and Lens, so two instances that Equals treats as equal
-        /// can still get different hash codes.
+        /// Hashes the same fields that Equals compares, so equal instances get equal hash codes.
         /// </summary>
         public override int GetHashCode()
         {
@@ -65,10 +64,8 @@ namespace MelriRio.WindowHelper
                 hash = hash * 23 + Hmon.GetHashCode();
                 hash = hash * 23 + (GdiName != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(GdiName) : 0);
                 hash = hash * 23 + (PnpDeviceID != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(PnpDeviceID) : 0);
-                hash = hash * 23 + (EdidData != null ? EdidData.GetHashCode() : 0); // 引用类型直接使用基类哈希
                 hash = hash * 23 + (Manufacturer != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(Manufacturer) : 0);
                 hash = hash * 23 + (ModelName != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(ModelName) : 0);
-                hash = hash * 23 + (Lens != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(Lens) : 0);
                 return hash;
             }
         }
@@ -122,6 +119,7 @@ namespace MelriRio.WindowHelper
         const int ERROR_SUCCESS = 0;
         const int DIGCF_PRESENT = 0x00000002;
         const int ERROR_NO_MORE_ITEMS = 259;
+        const int ERROR_MORE_DATA = 234;
         const uint SPDRP_DRIVER = 0x00000009; // Value of the registry entry for the device 
         const uint SPDRP_HARDWAREID = 0x00000001;
         [DllImport("advapi32.dll", SetLastError = true)]
@@ -172,6 +170,9 @@ namespace MelriRio.WindowHelper
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern int RegCloseKey(UIntPtr hKey);
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiDestroyDeviceInfoList(IntPtr DeviceInfoSet);
 
 
         private static readonly Guid GUID_CLASS_MONITOR = new Guid(0x4d36e96e, 0xe325, 0x11ce, 0xbf, 0xc1, 0x08, 0x00, 0x2b, 0xe1, 0x03, 0x18);
@@ -319,6 +320,8 @@ namespace MelriRio.WindowHelper
                     });
                 }
             }
+            SetupDiDestroyDeviceInfoList(hDevInfo);
+            Marshal.FreeHGlobal(classGuidPointer);
             return monitorList;
         }
 
@@ -344,10 +347,9 @@ namespace MelriRio.WindowHelper
                                    IntPtr.Zero);
 
             int num3 = 0;
-            // The loop ends only when the last SetupAPI call sets the last error to
-            // ERROR_NO_MORE_ITEMS. An index that fails for any other reason is skipped and the
-            // loop continues.
-            while (Marshal.GetLastWin32Error() != ERROR_NO_MORE_ITEMS)
+            // The loop ends only when enumerating an index fails with ERROR_NO_MORE_ITEMS. An
+            // index that fails for any other reason is skipped and the loop continues.
+            while (true)
             {
                 SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA();
 
@@ -386,10 +388,15 @@ namespace MelriRio.WindowHelper
                     RegCloseKey(hDevRegKey);
 
                 }
+                else if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
+                {
+                    break;
+                }
                 num3++;
             }
 
             // Free memory
+            SetupDiDestroyDeviceInfoList(info);
             Marshal.FreeHGlobal(cpMonitorGuid);
             return true;
         }
@@ -408,7 +415,9 @@ namespace MelriRio.WindowHelper
             Int32 DataSize = 1024;
             uint dwIndex = 0;
             uint retValue = 0;
-            while (retValue != ERROR_NO_MORE_ITEMS) // 259 is 'no more items'
+            // Ends at 259 ('no more items') or at any error but 234 (a value too long for the
+            // buffers), such as an invalid key handle.
+            while (retValue == ERROR_SUCCESS || retValue == ERROR_MORE_DATA)
             {
                 // The in/out sizes must be reset before each call, because RegEnumValue overwrites
                 // them with the lengths it actually wrote.
