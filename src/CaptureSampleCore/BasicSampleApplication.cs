@@ -10,7 +10,6 @@ using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Interop;
-using Windows.Foundation.Metadata;
 using Windows.Graphics;
 using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX;
@@ -251,14 +250,15 @@ namespace DepthTransformer.CaptureSampleCore
             _brush.Surface = _compositor.CreateCompositionSurfaceForSwapChain(_swapChain);
         }
 
+        /// <summary>
+        /// ScreenCaptureWindow captures through an item only on builds that have IsBorderRequired
+        /// (IsSupportWGCAndSupportBorderRequired, or Windows 11 for a window).
+        /// </summary>
         private static void HideCaptureBorder(GraphicsCaptureSession session)
         {
             try
             {
-                if (ApiInformation.IsPropertyPresent("Windows.Graphics.Capture.GraphicsCaptureSession", "IsBorderRequired"))
-                {
-                    session.IsBorderRequired = false;
-                }
+                session.IsBorderRequired = false;
             }
             catch (Exception ex)
             {

@@ -60,9 +60,6 @@ namespace WinowHelper
         public static extern uint SHAppBarMessage(int dwMessage, ref APPBARDATA pData);
 
         [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
-
-        [DllImport("user32.dll")]
         private static extern IntPtr GetParent(IntPtr hWnd);
 
         /// <summary>
@@ -70,8 +67,8 @@ namespace WinowHelper
         /// </summary>
         public static IntPtr GetActiveProcessId(IntPtr hwnd)
         {
-            GetWindowThreadProcessId(hwnd, out var processId);
-            return (IntPtr)processId;
+            DepthTransformer.WindowHelper.User32.GetWindowThreadProcessId(hwnd, out var processId);
+            return processId;
         }
 
         /// <summary>
