@@ -8,7 +8,6 @@ namespace DepthTransformer.WindowHelper
     /// </summary>
     public static class WindowEnumerationHelper
     {
-        private const uint GA_ROOT = 2;
         private const int GWL_STYLE = -16;
         private const int WS_DISABLED = 0x08000000;
         private const int DWMWA_CLOAKED = 14;
@@ -30,7 +29,7 @@ namespace DepthTransformer.WindowHelper
         public static bool IsWindowValidForCapture(IntPtr hwnd)
         {
             return IsWindowValid(hwnd) && hwnd != WinowHelper.APIWrapper.GetShellWindow() &&
-                User32.GetAncestor(hwnd, GA_ROOT) == hwnd &&
+                User32.GetAncestor(hwnd, User32.GA_ROOT) == hwnd &&
                 (User32.GetWindowLong(hwnd, GWL_STYLE) & WS_DISABLED) == 0 &&
                 !IsClocked(hwnd);
         }
