@@ -49,10 +49,10 @@ namespace DepthTransformer
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            WindowInteropHelper wndHelper_1 = new WindowInteropHelper(this);
+            WindowInteropHelper wndHelper = new WindowInteropHelper(this);
             // Runs after the handle exists, so the capture exclusion applies to the real window
             // and the overlay stays out of screenshots and recordings.
-            User32.SetWindowDisplayAffinity(wndHelper_1.Handle, (uint)User32.DisplayAffinity.WDA_EXCLUDEFROMCAPTURE);
+            User32.SetWindowDisplayAffinity(wndHelper.Handle, (uint)User32.DisplayAffinity.WDA_EXCLUDEFROMCAPTURE);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace DepthTransformer
             int exStyle = User32.GetWindowLong(hWnd, User32.GWL_EXSTYLE);
             // These bits are added to the existing extended style with OR, so styles WPF already
             // set are kept.
-            exStyle |= 0x08000000 | 0x00000080 | 0x00000020;
+            exStyle |= User32.WS_EX_NOACTIVATE | User32.WS_EX_TOOLWINDOW | User32.WS_EX_TRANSPARENT;
             User32.SetWindowLong(hWnd, User32.GWL_EXSTYLE, exStyle);
 
             // Re-asserts topmost without moving, resizing or activating, so the overlay never
@@ -77,7 +77,7 @@ namespace DepthTransformer
             User32.SetWindowPos(hWnd,
             User32.HWND_TOPMOST,
             0, 0, 0, 0,
-            User32.SWP_NOMOVE | User32.SWP_NOSIZE | User32.SWP_NOACTIVATE | 0x0020 | 0x0040);
+            User32.SWP_NOMOVE | User32.SWP_NOSIZE | User32.SWP_NOACTIVATE | User32.SWP_FRAMECHANGED | User32.SWP_SHOWWINDOW);
         }
 
         /// <summary>

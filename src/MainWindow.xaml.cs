@@ -297,10 +297,10 @@ namespace DepthTransformer
 
         IntPtr MainHwndHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == User32.WM_STYLECHANGING && wParam.ToInt64() == -20)
+            if (msg == User32.WM_STYLECHANGING && wParam.ToInt64() == User32.GWL_EXSTYLE)
             {
                 STYLESTRUCT style = (STYLESTRUCT)Marshal.PtrToStructure(lParam, typeof(STYLESTRUCT));
-                style.StyleNew |= 0x08000000 | 0x00080000 | 0x00000020; // WS_EX_NOACTIVATE | WS_EX_LAYERED | WS_EX_TRANSPARENT
+                style.StyleNew |= User32.WS_EX_NOACTIVATE | 0x00080000 /*WS_EX_LAYERED*/ | User32.WS_EX_TRANSPARENT;
                 Marshal.StructureToPtr(style, lParam, false);
                 handled = true;
             }
@@ -1205,7 +1205,7 @@ namespace DepthTransformer
                     sb = null;
                     WindowHelper.NLogService.WriteLog($"PRD覆盖：检测全屏:{hwnd}, {winName_s},{_className}");
                     //枚举的窗口需要可见、不穿透并且有标题
-                    if (WindowEnumerationHelper.IsWindowValidForCapture(hwnd) == true && (exStyle & 0x20 /*WS_EX_TRANSPARENT*/) == 0 && !string.IsNullOrWhiteSpace(winName_s) && winName_s != "InterwaveNotification" && hwnd != mainHwnd && !isPrd(hwnd) && !User32.IsWindowFromCurrentProcess(fgWnd))
+                    if (WindowEnumerationHelper.IsWindowValidForCapture(hwnd) == true && (exStyle & User32.WS_EX_TRANSPARENT) == 0 && !string.IsNullOrWhiteSpace(winName_s) && winName_s != "InterwaveNotification" && hwnd != mainHwnd && !isPrd(hwnd) && !User32.IsWindowFromCurrentProcess(fgWnd))
                     {
 
                         User32.RECT lhwndToClosedEdge = new User32.RECT();

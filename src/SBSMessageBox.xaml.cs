@@ -46,10 +46,10 @@ namespace DepthTransformer
             // 设置窗口样式
             IntPtr hWnd = new WindowInteropHelper(this).Handle;
             int exStyle = User32.GetWindowLong(hWnd, User32.GWL_EXSTYLE);
-            exStyle |= 0x08000000 | 0x00000080 | 0x00000020;
+            exStyle |= User32.WS_EX_NOACTIVATE | User32.WS_EX_TOOLWINDOW | User32.WS_EX_TRANSPARENT;
             User32.SetWindowLong(hWnd, User32.GWL_EXSTYLE, exStyle);
             User32.SetWindowPos(hWnd, User32.HWND_TOPMOST, 0, 0, 0, 0,
-                User32.SWP_NOMOVE | User32.SWP_NOSIZE | User32.SWP_NOACTIVATE | 0x0020 | 0x0040);
+                User32.SWP_NOMOVE | User32.SWP_NOSIZE | User32.SWP_NOACTIVATE | User32.SWP_FRAMECHANGED | User32.SWP_SHOWWINDOW);
         }
 
         /// <summary>
@@ -125,8 +125,8 @@ namespace DepthTransformer
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            WindowInteropHelper wndHelper_1 = new WindowInteropHelper(this);
-            User32.SetWindowDisplayAffinity(wndHelper_1.Handle, (uint)User32.DisplayAffinity.WDA_EXCLUDEFROMCAPTURE);
+            WindowInteropHelper wndHelper = new WindowInteropHelper(this);
+            User32.SetWindowDisplayAffinity(wndHelper.Handle, (uint)User32.DisplayAffinity.WDA_EXCLUDEFROMCAPTURE);
         }
 
         /// <summary>
