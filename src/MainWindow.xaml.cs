@@ -1307,8 +1307,7 @@ namespace DepthTransformer
                             }
                             else
                             {
-                                bool flag1 = WinowHelper.APIWrapper.IsOwner(fgWnd, winowFromPoint);
-                                if (flag1)
+                                if (WinowHelper.APIWrapper.IsOwner(fgWnd, winowFromPoint))
                                     return (fgWnd, IntPtr.Zero);
                                 WindowHelper.NLogService.WriteLog("MainWindow|未发现全屏窗口！");
                                 return (IntPtr.Zero, IntPtr.Zero);

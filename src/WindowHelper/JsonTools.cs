@@ -10,11 +10,11 @@ namespace DepthTransformer.WindowHelper
             string JsonStr = string.Empty;
             // OpenOrCreate creates a missing file empty, so the method returns an empty string
             // instead of throwing.
-            using (FileStream fs1 = new FileStream(filepath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+            using (FileStream fs = new FileStream(filepath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
-                using (StreamReader sr = new StreamReader(fs1, Encoding.UTF8))
+                using (StreamReader sr = new StreamReader(fs, Encoding.UTF8))
                 {
-                    JsonStr = sr.ReadToEnd().ToString();
+                    JsonStr = sr.ReadToEnd();
                 }
             }
             return JsonStr;

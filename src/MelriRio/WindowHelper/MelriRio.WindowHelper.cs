@@ -207,7 +207,7 @@ namespace MelriRio.WindowHelper
                 {
                     NLogService.WriteLog($"找到匹配的显示器: {defModelName}");
                     // Returns a clone so the caller cannot change the cached entry.
-                    return resultMonitor.Clone(); ;
+                    return resultMonitor.Clone();
                 }
             }
             return null;
@@ -346,7 +346,7 @@ namespace MelriRio.WindowHelper
                                    null,          // Local Computer
                                    IntPtr.Zero);
 
-            int num3 = 0;
+            int memberIndex = 0;
             // The loop ends only when enumerating an index fails with ERROR_NO_MORE_ITEMS. An
             // index that fails for any other reason is skipped and the loop continues.
             while (true)
@@ -355,7 +355,7 @@ namespace MelriRio.WindowHelper
 
                 devInfoData.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
 
-                if (SetupDiEnumDeviceInfo(info, num3, ref devInfoData) > 0)
+                if (SetupDiEnumDeviceInfo(info, memberIndex, ref devInfoData) > 0)
                 {
                     var driverValue = string.Empty;
                     var hardwareId = string.Empty;
@@ -392,7 +392,7 @@ namespace MelriRio.WindowHelper
                 {
                     break;
                 }
-                num3++;
+                memberIndex++;
             }
 
             // Free memory
@@ -408,7 +408,7 @@ namespace MelriRio.WindowHelper
         {
             EdidData result = null;
             StringBuilder sbValueName = new StringBuilder(128);
-            UInt32 ValueNameSize = (UInt32)128;
+            UInt32 ValueNameSize = 128;
             byte[] lpData = new byte[1024];
             IntPtr p = Marshal.AllocHGlobal(lpData.Length);
             Marshal.Copy(lpData, 0, p, lpData.Length);
@@ -421,7 +421,7 @@ namespace MelriRio.WindowHelper
             {
                 // The in/out sizes must be reset before each call, because RegEnumValue overwrites
                 // them with the lengths it actually wrote.
-                ValueNameSize = (UInt32)128;
+                ValueNameSize = 128;
                 DataSize = 1024;
 
                 retValue = RegEnumValue(hDevRegKey, dwIndex, sbValueName, ref ValueNameSize, IntPtr.Zero, IntPtr.Zero,p, ref DataSize);
