@@ -276,7 +276,6 @@ namespace DepthTransformer
                 User32.UnhookWinEvent(m_hhook);
             }
             RegisterAppBar(true);
-            var result = _ScreenStateNotify;
             WindowHelper.PowerSetting.UnregisterPowerSettingNotification(_ScreenStateNotify);
             UnRegisterHotKey();
             _throttleTimer?.Close();
@@ -543,7 +542,7 @@ namespace DepthTransformer
         {
             // 设置窗口穿透(WS_EX_TRANSPARENT)和不激活(WS_EX_NOACTIVATE)
 
-            var rsflag = User32.SetWindowLongPtr(mainHwnd, (int)User32.WinConst.GWL_EXSTYLE, (IntPtr)((long)User32.GetWindowLongPtr(mainHwnd, (int)User32.WinConst.GWL_EXSTYLE) | (long)User32.WinConst.WS_EX_NOACTIVATE | (long)User32.WinConst.WS_EX_TRANSPARENT));
+            User32.SetWindowLongPtr(mainHwnd, (int)User32.WinConst.GWL_EXSTYLE, (IntPtr)((long)User32.GetWindowLongPtr(mainHwnd, (int)User32.WinConst.GWL_EXSTYLE) | (long)User32.WinConst.WS_EX_NOACTIVATE | (long)User32.WinConst.WS_EX_TRANSPARENT));
 
             //设置为反截屏
             User32.SetWindowDisplayAffinity(mainHwnd, (uint)DisplayAffinity.WDA_EXCLUDEFROMCAPTURE);
@@ -552,8 +551,7 @@ namespace DepthTransformer
         //session change
         private void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
         {
-            SessionSwitchReason reason = e.Reason;
-            switch (reason)
+            switch (e.Reason)
             {
                 case SessionSwitchReason.SessionLock:
                     isSessionUnlock = false;
@@ -965,13 +963,6 @@ namespace DepthTransformer
             GlobalStatusManager.Instance._iInterWaveType = InterWaveType.InterWave_None;
             if (fullScreenHwndHandle != IntPtr.Zero)
             {
-
-                StringBuilder sb = new StringBuilder(256);
-
-                User32.GetWindowTextW(fullScreenHwndHandle, sb, sb.Capacity);
-                var winname_new_s = sb.ToString();
-
-                sb = null;
                 fullScreenHwndOldStyle = (long)User32.GetWindowLongPtr(fullScreenHwndHandle, (int)User32.WinConst.GWL_EXSTYLE);
                 User32.GetWindowRect(fullScreenHwndHandle, ref fullScreenHwndRect);
                 IntPtr processId = WinowHelper.APIWrapper.GetActiveProcessId(fullScreenHwndHandle);
@@ -1118,7 +1109,6 @@ namespace DepthTransformer
         {
             desktopHandle = WinowHelper.APIWrapper.GetDesktopWindow();
             shellHandle = WinowHelper.APIWrapper.GetShellWindow();
-            IntPtr taskbarHandle = User32.FindWindow("Shell_TrayWnd", null); // 都是获取底下的任务窗口应用
 
             Rectangle screenRect = _lastScreenRect;
             // 获取前台窗口
@@ -1253,7 +1243,7 @@ namespace DepthTransformer
 
 
                     }
-                    hwnd = User32.GetWindow(hwnd, (int)GW_HWNDNEXT);
+                    hwnd = User32.GetWindow(hwnd, GW_HWNDNEXT);
 
                 }
 
@@ -1387,7 +1377,6 @@ namespace DepthTransformer
         {
             desktopHandle = WinowHelper.APIWrapper.GetDesktopWindow();
             shellHandle = WinowHelper.APIWrapper.GetShellWindow();
-            IntPtr taskbarHandle = User32.FindWindow("Shell_TrayWnd", null); // 都是获取底下的任务窗口应用
 
             Rectangle screenRect = _lastScreenRect;
             // 获取前台窗口
@@ -1637,7 +1626,6 @@ namespace DepthTransformer
                     if (fullScreenHwndHandle == IntPtr.Zero || GlobalStatusManager.Instance._iInterWaveStatus == InterWaveStatus.InterWaveStatus_Idle ||
                      GlobalStatusManager.Instance._iInterWaveStatus == InterWaveStatus.InterWaveStatus_Stopping)
                         break;
-                    _ = fullScreenHwndHandle;
                     if (hwnd == fullScreenHwndHandle && hwnd != IntPtr.Zero)
                     {
                         StopInterwave();
@@ -2073,8 +2061,6 @@ namespace DepthTransformer
                             JObject data = JObject.Parse(response.GetValue("data").ToString());
                             var newVersion = data.GetValue("version");
 
-                            var company = data.GetValue("company_info");
-
                             var url = data.GetValue("url_path");
                             if (WindowHelper.UpgradeManager.IsNewVersion(newVersion.ToString()))
                             {
@@ -2112,10 +2098,6 @@ namespace DepthTransformer
                                     });
                                 }
                             }
-                        }
-                        else
-                        {
-                            var errmsg = response.GetValue("errmsg");
                         }
                     }
                     catch (Exception ex)
@@ -2224,8 +2206,8 @@ namespace DepthTransformer
             if (hWnd == IntPtr.Zero)
                 return;
             // 在目标屏幕上居中
-            int x = (int)(area.X + (area.Width - 800) / 2);
-            int y = (int)(area.Y + (area.Height - 450) / 2);
+            int x = area.X + (area.Width - 800) / 2;
+            int y = area.Y + (area.Height - 450) / 2;
 
             // SWP_FRAMECHANGED强制发送WM_NCALCSIZE消息
             // SWP_NOACTIVATE不激活窗口

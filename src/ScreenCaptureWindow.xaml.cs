@@ -59,7 +59,7 @@ namespace DepthTransformer
                     if (hwnd != IntPtr.Zero)
                     {
                         _mainHwnd = hwnd;
-                        Owner = (Window)mainWindow;
+                        Owner = mainWindow;
                     }
                 }
             }
@@ -86,7 +86,7 @@ namespace DepthTransformer
                     if (hwnd1 != IntPtr.Zero)
                     {
                         _mainHwnd = hwnd1;
-                        Owner = (Window)mainWindow;
+                        Owner = mainWindow;
                     }
                 }
             }
@@ -622,7 +622,7 @@ namespace DepthTransformer
             // The nearest monitor is used so that a main window lying off-screen still resolves to
             // a monitor; null is returned if the enumeration has no match.
             IntPtr hMonitor = MonitorFromWindow(_mainHwnd, MONITOR_DEFAULTTONEAREST);
-            return MonitorEnumerationHelper.GetMonitors().FirstOrDefault(m => (IntPtr)m.Hmon == hMonitor);
+            return MonitorEnumerationHelper.GetMonitors().FirstOrDefault(m => m.Hmon == hMonitor);
         }
 
         [DllImport("user32.dll")]
